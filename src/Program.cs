@@ -7,7 +7,7 @@ namespace GetPath
 {
     public class Program
     {
-        static void _Main(string[] args)
+        static void Main(string[] args)
         {
             Console.WriteLine(GetSharedPath("data source=10.7.2.149;password=<password>;user id=sa", "ufportal"));
             Console.WriteLine(GetSharedPath("data source=host1.example;password=<password>;user id=sa", "ufportal"));
@@ -185,7 +185,7 @@ namespace GetPath
                 foreach (var ip in ipEntry)
                 {
                     // Any one of this host's addresses matching counts as local.
-                    if (dbip.Address == ip.Address)
+                    if (dbip.Equals(ip))
                     {
                         bLocalDB_flag = true;
                         break;
