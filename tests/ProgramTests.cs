@@ -41,63 +41,66 @@ namespace GetPath.Tests
             Assert.Equal(@"\\db7\ufportal$", Program.GetSharedPath(@"data source=db7\sql2019;password=x;user id=sa", "ufportal"));
             Assert.Equal(@"\\db7\ufportal$", Program.GetSharedPath("data source=db7,1533;password=x;user id=sa", "ufportal"));
         }
+    }
 
-        [Fact]
-        public void LocalServerGivesTheFolderOfTheDataFile()
-        {
-            int port;
-            using (Process server = StartServer(out port))
-            {
-                try
-                {
-                    string byName = "data source=" + Dns.GetHostName() + "," + port + ";password=x;user id=sa;connect timeout=2";
-                    string byAddress = "data source=127.0.0.1," + port + ";password=x;user id=sa;connect timeout=2";
+    // The SQL Server stand-in, started once for the tests of a server on this machine, holding two
+    // databases on a port it chooses.
+    public sealed class LocalServer : IDisposable
+    {
+        readonly Process process;
 
-                    Assert.Equal(@"C:\Data\sales", Program.GetSharedPath(byName, "sales"));
-                    Assert.Equal(@"D:\SQL\hr", Program.GetSharedPath(byName, "hr"));
-                    Assert.Equal(@"D:\SQL\hr", Program.GetSharedPath(byAddress, "hr"));
-                }
-                finally
-                {
-                    server.Kill();
-                }
-            }
-        }
-
-        [Fact]
-        public void LocalServerWithoutTheDatabaseGivesTheDatabaseAlone()
-        {
-            int port;
-            using (Process server = StartServer(out port))
-            {
-                try
-                {
-                    Assert.Equal(@"\payroll", Program.GetSharedPath("data source=127.0.0.1," + port + ";password=x;user id=sa;connect timeout=2", "payroll"));
-                }
-                finally
-                {
-                    server.Kill();
-                }
-            }
-
-            TcpListener unused = new TcpListener(IPAddress.Any, 0);
-            unused.Start();
-            int closed = ((IPEndPoint)unused.LocalEndpoint).Port;
-            unused.Stop();
-            Assert.Equal(@"\sales", Program.GetSharedPath("data source=127.0.0.1," + closed + ";password=x;user id=sa;connect timeout=2", "sales"));
-        }
-
-        // Starts the SQL Server stand-in on a free port, holding two databases.
-        static Process StartServer(out int port)
+        public LocalServer()
         {
             ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
             start.ArgumentList.Add(typeof(SqlServerStub.Program).Assembly.Location);
             start.ArgumentList.Add("0");
             start.ArgumentList.Add(@"sales=C:\Data\sales.mdf");
             start.ArgumentList.Add(@"hr=D:\SQL\hr_data.mdf");
-            Process server = Process.Start(start);
-            port = int.Parse(server.StandardOutput.ReadLine().Substring("listening on port ".Length));
-            return server;
+            process = Process.Start(start);
+            Port = int.Parse(process.StandardOutput.ReadLine().Substring("listening on port ".Length));
+        }
+
+        public int Port { get; }
+
+        public void Dispose()
+        {
+            process.Kill();
+            process.Dispose();
+        }
+    }
+
+    public class LocalServerTests : IClassFixture<LocalServer>
+    {
+        readonly LocalServer server;
+
+        public LocalServerTests(LocalServer server)
+        {
+            this.server = server;
+        }
+
+        static string ConnectionString(string machine, int port)
+        {
+            return "data source=" + machine + "," + port + ";password=x;user id=sa;connect timeout=2";
+        }
+
+        [Fact]
+        public void LocalServerGivesTheFolderOfTheDataFile()
+        {
+            Assert.Equal(@"C:\Data\sales", Program.GetSharedPath(ConnectionString(Dns.GetHostName(), server.Port), "sales"));
+            Assert.Equal(@"D:\SQL\hr", Program.GetSharedPath(ConnectionString(Dns.GetHostName(), server.Port), "hr"));
+            Assert.Equal(@"D:\SQL\hr", Program.GetSharedPath(ConnectionString("127.0.0.1", server.Port), "hr"));
+        }
+
+        [Fact]
+        public void LocalServerWithoutTheDatabaseGivesTheDatabaseAlone()
+        {
+            Assert.Equal(@"\payroll", Program.GetSharedPath(ConnectionString("127.0.0.1", server.Port), "payroll"));
+
+            TcpListener unused = new TcpListener(IPAddress.Any, 0);
+            unused.Start();
+            int closed = ((IPEndPoint)unused.LocalEndpoint).Port;
+            unused.Stop();
+            Assert.Equal(@"\sales", Program.GetSharedPath(ConnectionString("127.0.0.1", closed), "sales"));
         }
     }
 }
