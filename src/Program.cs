@@ -37,7 +37,7 @@ namespace GetPath
             // 数据库处于远端：data source=10.7.2.149;password=<password>;user id=sa
             int startIndex = connString.IndexOf(strDataSource, 0);
             
-            // Only the "data source=" key, or the braced "server={...}" form below, is recognised.
+            // Only the "data source=" key, or the "server=" key below (braces dropped), is recognised.
             // Without either, data_source stays empty and machineName keeps the value it was
             // passed in with.
             if (startIndex >= 0)
@@ -55,15 +55,20 @@ namespace GetPath
             else
             {
                 // 数据库处于集群状态：server={10.7.2.149};password=<password>;user id=sa
-                string strServer = "server={";
+                string strServer = "server=";
                 startIndex = connString.IndexOf(strServer);
 
                 if (startIndex >= 0)
                 {
                     startIndex += strServer.Length;
-                    endIndex = connString.IndexOf('}', startIndex);
+                    endIndex = connString.IndexOf(';', startIndex);
 
-                    data_source = connString.Substring(startIndex, endIndex - startIndex);
+                    if (endIndex < 0)
+                    {
+                        endIndex = connString.Length;
+                    }
+
+                    data_source = connString.Substring(startIndex, endIndex - startIndex).Trim('{', '}');
                 }
             }
            

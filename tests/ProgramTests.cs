@@ -30,7 +30,7 @@ namespace GetPath.Tests
             Assert.Equal(10, lines.Length);
             Assert.Equal(@"\\10.7.2.149\ufportal$", lines[0]);
             Assert.Equal(@"\\host1.example\ufportal$", lines[1]);
-            Assert.Equal(@"\\\ufportal$", lines[4]);
+            Assert.Equal(@"\\host1.example\ufportal$", lines[4]);
             Assert.Equal(@"\\10.7.2.149\ufportal$", lines[5]);
             Assert.Equal(@"\\host1.example\ufportal$", lines[8]);
         }
