@@ -105,7 +105,7 @@ namespace GetPath
             return true;
         }
 
-        static bool GetDatabasePath(string connString, string type, ref string path)
+        static bool GetDatabasePath(string connString, string database, ref string path)
         {
             SqlConnection ODbConnection = null;
             SqlCommand sqlCommand = null;
@@ -120,7 +120,7 @@ namespace GetPath
                 sqlCommand = ODbConnection.CreateCommand();
                 // filename is the full path of the database's primary data file.
                 sqlCommand.CommandText = "SELECT filename FROM master..sysdatabases WHERE name = @name";
-                sqlCommand.Parameters.AddWithValue("@name", (object)type ?? DBNull.Value);
+                sqlCommand.Parameters.AddWithValue("@name", (object)database ?? DBNull.Value);
                 sqlCommand.CommandType = System.Data.CommandType.Text;
 
                 dataReader = sqlCommand.ExecuteReader();
