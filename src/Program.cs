@@ -170,10 +170,9 @@ namespace GetPath
             GetDatabaseMachine(connString, ref data_source);
 
             IPAddress dbip = null;
-            bool b = IPAddress.TryParse(data_source, out dbip);
 
             // 如果是名称
-            if (!b)
+            if (!IPAddress.TryParse(data_source, out dbip))
             {
                 // The parsed name is lower case, so the compare with the host name must ignore
                 // case.
